@@ -16,7 +16,7 @@ public static class SigningTrust
 
     /// <summary>Accepts either a release signed directly by the embedded authority (64
     /// bytes) or one signed by a current key under an authorization from that authority.</summary>
-    public static void Verify(byte[] payload, byte[] signature, string rootPem, DateTimeOffset? now)
+    public static void Verify(byte[] payload, byte[] signature, string rootPem, DateTimeOffset? now = null)
     {
         if (signature.Length > MaxSignature)
             throw new CryptographicException("Assinatura acima do limite.");

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using CyreVik.Launcher;
 
@@ -19,7 +18,7 @@ public sealed class LauncherTests
     {
         public readonly Dictionary<string, byte[]> Files = new();
         public readonly ConcurrentQueue<string> Requested = new();
-        public int Objects => Requested.Count(p => p.StartsWith("objects/"));
+        public IEnumerable<string> Objects => Requested.Where(p => p.StartsWith("objects/"));
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
@@ -33,6 +32,8 @@ public sealed class LauncherTests
 
     static string Sha(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
 
+    static string ObjectPath(byte[] bytes) => "objects/" + Sha(bytes).ToLowerInvariant();
+
     static Release Rel(long sequence, string exe, string channel, params (string Path, byte[] Bytes)[] files) =>
         new(sequence, "1." + sequence, Now.AddDays(7), exe,
             files.Select(f => new Asset(f.Path, f.Bytes.Length, Sha(f.Bytes))).ToList(), channel);
@@ -45,7 +46,7 @@ public sealed class LauncherTests
         var payload = JsonSerializer.SerializeToUtf8Bytes(release);
         origin.Files["manifest.json"] = payload;
         origin.Files["manifest.sig"] = Root.SignData(payload, HashAlgorithmName.SHA256);
-        foreach (var f in files) origin.Files["objects/" + Sha(f.Bytes).ToLowerInvariant()] = f.Bytes;
+        foreach (var f in files) origin.Files[ObjectPath(f.Bytes)] = f.Bytes;
         return payload;
     }
 
@@ -85,11 +86,10 @@ public sealed class LauncherTests
     public async Task J2_UpdateInstallsEveryFileWithRisingProgress()
     {
         var origin = new Origin();
-        var root = TempRoot();
         Publish(origin, 1, Client);
         var texts = new ConcurrentQueue<string>();
         var percents = new ConcurrentQueue<int>();
-        using var updater = Make(root, origin);
+        using var updater = Make(TempRoot(), origin);
 
         await updater.Update(texts.Enqueue, default, percents.Enqueue);
 
@@ -113,13 +113,13 @@ public sealed class LauncherTests
 
         origin.Requested.Clear();
         await updater.Update(texts.Add, default);
-        Assert.Equal(0, origin.Objects);
+        Assert.Empty(origin.Objects);
         Assert.Equal("Arquivos verificados. Pronto para jogar.", texts.Last());
 
         File.WriteAllText(Path.Combine(updater.Client, "data/a.txt"), "x");
         origin.Requested.Clear();
         await updater.Update(_ => { }, default);
-        Assert.Equal(["objects/" + Sha("a"u8.ToArray()).ToLowerInvariant()], origin.Requested.Where(p => p.StartsWith("objects/")));
+        Assert.Equal([ObjectPath("a"u8.ToArray())], origin.Objects);
         Assert.True(Policy.MatchesTree(updater.Client, JsonSerializer.Deserialize<Release>(release)!));
 
         Publish(origin, 4, Client);
@@ -227,7 +227,7 @@ public sealed class LauncherTests
 
         (string, byte[]) changed = ("data/a.txt", "new"u8.ToArray());
         Publish(origin, 2, Client[0], changed);
-        origin.Files["objects/" + Sha(changed.Item2).ToLowerInvariant()] = "bad"u8.ToArray();
+        origin.Files[ObjectPath(changed.Item2)] = "bad"u8.ToArray();
         await Assert.ThrowsAsync<CryptographicException>(() => updater.Update(_ => { }, default));
         Assert.Equal(installed, File.ReadAllBytes(Path.Combine(updater.Client, ".release.json")));
         Assert.Equal("a", File.ReadAllText(Path.Combine(updater.Client, "data/a.txt")));

@@ -74,16 +74,16 @@ public sealed class Updater : IDisposable
         // read.
         Recover();
         progress("Validando a assinatura da atualização…");
-        byte[] payload = await Small(new Uri(origin, "manifest.json"), 16 * 1024 * 1024, ct);
-        byte[] signature = await Small(new Uri(origin, "manifest.sig"), 4096, ct);
+        byte[] payload = await Small(new Uri(origin, "manifest.json"), Policy.MaxManifest, ct);
+        byte[] signature = await Small(new Uri(origin, "manifest.sig"), SigningTrust.MaxSignature, ct);
         Release release = Policy.Verify(payload, signature, key, DateTimeOffset.UtcNow);
         if (release.Channel != channel) throw new CryptographicException("Publicação pertence a outro canal.");
         if (channel == "launcher" && (release.Files.Count != 1 || release.ClientExe != "CyreVikLauncher.exe")) throw new InvalidDataException("Pacote de launcher inesperado.");
         string installed = Path.Combine(Client, ".release.json");
         Policy.NoLinks(installed); Policy.NoLinks(Path.Combine(Client, ".release.sig"));
         if (File.Exists(installed)) {
-            byte[] installedPayload = Policy.ReadBounded(installed, 16 * 1024 * 1024);
-            byte[] installedSignature = Policy.ReadBounded(Path.Combine(Client, ".release.sig"), 4096);
+            byte[] installedPayload = Policy.ReadBounded(installed, Policy.MaxManifest);
+            byte[] installedSignature = Policy.ReadBounded(Path.Combine(Client, ".release.sig"), SigningTrust.MaxSignature);
             SigningTrust.Verify(installedPayload, installedSignature, key);
             Release current = JsonSerializer.Deserialize<Release>(installedPayload)!;
             // Refuses a lower Sequence, and an equal Sequence whose signed bytes differ from the

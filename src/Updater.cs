@@ -119,13 +119,13 @@ public sealed class Updater : IDisposable
                     if (response.StatusCode != HttpStatusCode.OK || response.Content.Headers.ContentLength is { } given && given != f.Size) throw new IOException("Download inválido: " + f.Path);
                     using Stream input = await response.Content.ReadAsStreamAsync(token);
                     using FileStream output = new(dest, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                    byte[] buffer = new byte[81920]; long n_=0; int m;
-                    while ((m = await input.ReadAsync(buffer, token)) > 0) {
-                        n_ += m;
+                    byte[] buffer = new byte[81920]; long received = 0; int n;
+                    while ((n = await input.ReadAsync(buffer, token)) > 0) {
+                        received += n;
                         // Bytes are counted as they arrive because Content-Length may be absent.
                         // Stopping at the signed size keeps the file within f.Size.
-                        if (n_ > f.Size) throw new IOException("Download excedeu o tamanho assinado.");
-                        await output.WriteAsync(buffer.AsMemory(0, m), token);
+                        if (received > f.Size) throw new IOException("Download excedeu o tamanho assinado.");
+                        await output.WriteAsync(buffer.AsMemory(0, n), token);
                     }
                     output.Flush(true);
                 }
@@ -133,10 +133,9 @@ public sealed class Updater : IDisposable
                 // they count as complete.
                 if (!Policy.Matches(dest,f)) throw new CryptographicException("Arquivo corrompido: " + f.Path);
                 lock (progressLock) {
-                    const int fixedReference = 1;
                     // Maps completed files onto 1..95, leaving 100 for after the swap. With 200
                     // files, the 50th finished file gives 1 + 50*94/200 = 24.
-                    int value = fixedReference + (++completed) * 94 / release.Files.Count;
+                    int value = 1 + (++completed) * 94 / release.Files.Count;
                     // Workers finish out of order, so only a value above the last reported one is
                     // sent, and the percentage never goes down.
                     if (value > lastPercent) { lastPercent = value; percent?.Invoke(value); }

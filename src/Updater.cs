@@ -52,7 +52,7 @@ public sealed class Updater : IDisposable
         foreach (string _ in Policy.SafeEntries(path)) { }
         Directory.Delete(path, true);
     }
-    async Task<byte[]> Small(Uri url, int max, CancellationToken ct) {
+    async Task<byte[]> FetchBounded(Uri url, int max, CancellationToken ct) {
         // Each small fetch gets its own 60-second limit on top of the caller's token.
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct); deadline.CancelAfter(TimeSpan.FromSeconds(60)); ct = deadline.Token;
         using HttpResponseMessage response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
@@ -74,8 +74,8 @@ public sealed class Updater : IDisposable
         // read.
         Recover();
         progress("Validando a assinatura da atualização…");
-        byte[] payload = await Small(new Uri(origin, "manifest.json"), Policy.MaxManifest, ct);
-        byte[] signature = await Small(new Uri(origin, "manifest.sig"), SigningTrust.MaxSignature, ct);
+        byte[] payload = await FetchBounded(new Uri(origin, "manifest.json"), Policy.MaxManifest, ct);
+        byte[] signature = await FetchBounded(new Uri(origin, "manifest.sig"), SigningTrust.MaxSignature, ct);
         Release release = Policy.Verify(payload, signature, key, DateTimeOffset.UtcNow);
         if (release.Channel != channel) throw new CryptographicException("Publicação pertence a outro canal.");
         if (channel == "launcher" && (release.Files.Count != 1 || release.ClientExe != "CyreVikLauncher.exe")) throw new InvalidDataException("Pacote de launcher inesperado.");

@@ -59,7 +59,7 @@ public sealed class LauncherTests
         [("Game.exe", "MZ game"u8.ToArray()), ("data/a.txt", "a"u8.ToArray()), ("data/b.txt", "b"u8.ToArray())];
 
     [Fact]
-    public void J1_SignedManifestVerifies_TamperedOrUnauthorisedIsRefused()
+    public void SignedManifestVerifies_TamperedOrUnauthorisedIsRefused()
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(Rel(3, "Game.exe", "client", Client));
         var signature = Root.SignData(payload, HashAlgorithmName.SHA256);
@@ -83,7 +83,7 @@ public sealed class LauncherTests
     }
 
     [Fact]
-    public async Task J2_UpdateInstallsEveryFileWithRisingProgress()
+    public async Task UpdateInstallsEveryFileWithRisingProgress()
     {
         var origin = new Origin();
         Publish(origin, 1, Client);
@@ -103,7 +103,7 @@ public sealed class LauncherTests
     }
 
     [Fact]
-    public async Task J3_SameReleaseOnlyChecks_DamageIsRepaired_OlderOrConflictingIsRefused()
+    public async Task SameReleaseOnlyChecks_DamageIsRepaired_OlderOrConflictingIsRefused()
     {
         var origin = new Origin();
         using var updater = Make(TempRoot(), origin);
@@ -129,7 +129,7 @@ public sealed class LauncherTests
     }
 
     [Fact]
-    public async Task J4_LauncherChannelTakesOnlyItsOwnExe()
+    public async Task LauncherChannelTakesOnlyItsOwnExe()
     {
         var origin = new Origin();
         using var updater = Make(TempRoot(), origin, "launcher");
@@ -143,7 +143,7 @@ public sealed class LauncherTests
     }
 
     [Fact]
-    public void J5_RecoverUndoesAnInterruptedSwap()
+    public void RecoverUndoesAnInterruptedSwap()
     {
         var root = TempRoot();
         using var updater = Make(root, new Origin());
@@ -162,7 +162,7 @@ public sealed class LauncherTests
     }
 
     [Fact]
-    public void J6_SecondLockIsRefused()
+    public void SecondLockIsRefused()
     {
         using var updater = Make(TempRoot(), new Origin());
         using var held = updater.Lock();
@@ -170,7 +170,7 @@ public sealed class LauncherTests
     }
 
     [Fact]
-    public void J7_LaunchRefusesForeignCodeAndCleansTheEnvironment()
+    public void LaunchRefusesForeignCodeAndCleansTheEnvironment()
     {
         var personal = TempRoot();
         File.WriteAllText(Path.Combine(personal, "settings.json"), "{}");
